@@ -1,6 +1,8 @@
 #!/usr/bin/env bash
 # Runs the built launcher once a job, in a terminal given by script, against stubs/release.sh.
 set -u
+# Mono writes the launcher's Chinese text as UTF-8 only under a UTF-8 locale.
+export LC_ALL=C.UTF-8
 root=$(cd "$(dirname "$0")/.." && pwd)
 dotnet build "$root/src" -nologo -v q || exit 1
 exe=$root/src/bin/Debug/net48/ArcadeLanding.exe
