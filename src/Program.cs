@@ -97,6 +97,7 @@ namespace ArcadeLanding
                         CreateNoWindow = true,
                         RedirectStandardOutput = true
                     });
+                    unusedProcess.Dispose();
                     return true;
                 }
                 catch (Win32Exception)
@@ -109,7 +110,7 @@ namespace ArcadeLanding
         private static void InstallGit()
         {
             Console.WriteLine("== 请下载并安装 Git for Windows");
-            Process.Start("https://npm.taobao.org/mirrors/git-for-windows/v2.23.0.windows.1/Git-2.23.0-64-bit.exe"); // 在淘宝上
+            Process.Start("https://npm.taobao.org/mirrors/git-for-windows/v2.23.0.windows.1/Git-2.23.0-" + (Environment.Is64BitOperatingSystem ? "64" : "32") + "-bit.exe"); // 在淘宝上
         }
 
         private static async Task<int> DownloadArcade()
@@ -125,10 +126,12 @@ namespace ArcadeLanding
                 string arcadePath = Environment.Is64BitOperatingSystem ? "./Arcade.x64" : "./Arcade.x86";
                 // Without shell execution, git writes its progress straight into this console
                 // between the separator lines.
-                Process p = Process.Start(new ProcessStartInfo("git", "clone " + gitRepoAddr + " " + arcadePath) { UseShellExecute = false });
-                p.WaitForExit();
-                Console.WriteLine(new string('=', Console.WindowWidth - 1));
-                return p.ExitCode;
+                using (Process p = Process.Start(new ProcessStartInfo("git", "clone " + gitRepoAddr + " " + arcadePath) { UseShellExecute = false }))
+                {
+                    p.WaitForExit();
+                    Console.WriteLine(new string('=', Console.WindowWidth - 1));
+                    return p.ExitCode;
+                }
             });
         }
 
