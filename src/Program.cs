@@ -91,13 +91,13 @@ namespace ArcadeLanding
                     // Starting "git" with no arguments only tests whether it can be launched;
                     // Win32Exception means it was not found on PATH, and the started process is
                     // not waited on.
-                    var unusedProcess = Process.Start(new ProcessStartInfo("git")
+                    var gitProcess = Process.Start(new ProcessStartInfo("git")
                     {
                         UseShellExecute = false,
                         CreateNoWindow = true,
                         RedirectStandardOutput = true
                     });
-                    unusedProcess.Dispose();
+                    gitProcess.Dispose();
                     return true;
                 }
                 catch (Win32Exception)
@@ -142,14 +142,14 @@ namespace ArcadeLanding
                 Console.WriteLine(new string('=', Console.WindowWidth - 1));
                 // Allowing unrelated histories lets the pull still merge when the remote history
                 // has been rewritten rather than extended.
-                Process p1 = Process.Start(new ProcessStartInfo("git", "pull --allow-unrelated-histories")
+                Process p = Process.Start(new ProcessStartInfo("git", "pull --allow-unrelated-histories")
                 {
                     WorkingDirectory = new DirectoryInfo(Environment.Is64BitOperatingSystem ? "./Arcade.x64" : "./Arcade.x86").FullName,
                     UseShellExecute = false
                 });
-                p1.WaitForExit();
+                p.WaitForExit();
                 Console.WriteLine(new string('=', Console.WindowWidth - 1));
-                return p1.ExitCode;
+                return p.ExitCode;
             });
         }
 
